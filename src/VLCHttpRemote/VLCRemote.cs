@@ -65,6 +65,8 @@ namespace VLCHttpRemote
 
 		public int m_Volume;
 
+		private int m_VolumeBeforeMute;
+
 		private EventHandler PlayingTrackStateChangedLocal;
 
 		public Track m_PlayingTrack;
@@ -337,8 +339,11 @@ namespace VLCHttpRemote
 				HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 				// The state is set to Connected as soon as a response arrives, before the body is
 				// parsed. A parse failure then disconnects again, which raises two state changes
-				// within one poll.
-				VLCConnectionState = eVLCConnectionState.Connected;
+				// within one poll. A poll that ends after Disconnect does not connect again.
+				if (VLCConnectionState != eVLCConnectionState.Disconnected)
+				{
+					VLCConnectionState = eVLCConnectionState.Connected;
+				}
 				using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
 				{
 					text = streamReader.ReadToEnd();
@@ -591,10 +596,21 @@ namespace VLCHttpRemote
 
 		public void Mute()
 		{
+			// The volume is kept for UnMute. Like Play and Pause this is guarded by the cached
+			// state, so that a second Mute does not keep 0.
+			if (Volume != 0)
+			{
+				m_VolumeBeforeMute = Volume;
+				SetVolume(0);
+			}
 		}
 
 		public void UnMute()
 		{
+			if (Volume == 0)
+			{
+				SetVolume(m_VolumeBeforeMute);
+			}
 		}
 	}
 }
