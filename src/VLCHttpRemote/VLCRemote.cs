@@ -67,6 +67,8 @@ namespace VLCHttpRemote
 
 		private int m_VolumeBeforeMute;
 
+		private int m_PollLoop;
+
 		private EventHandler PlayingTrackStateChangedLocal;
 
 		public Track m_PlayingTrack;
@@ -453,10 +455,9 @@ namespace VLCHttpRemote
 				if (jObject.ContainsKey("state"))
 				{
 					string value = jObject["state"].ToString();
-					// Enum.Parse is case-sensitive and throws on names other than Unknown, playing
-					// or paused. The exception reaches pollVLCStatus's catch and disconnects the
-					// remote, ending the poll loop.
-					eVLCState = (eVLCState)Enum.Parse(typeof(eVLCState), value);
+					// Enum.TryParse is case-sensitive; a name other than Unknown, playing or paused,
+					// such as stopped, leaves the state Unknown, so IsPlaying keeps its value.
+					Enum.TryParse(value, out eVLCState);
 				}
 				switch (eVLCState)
 				{
@@ -528,13 +529,14 @@ namespace VLCHttpRemote
 			if (VLCConnectionState == eVLCConnectionState.Connected)
 			{
 				int num = 1000;
+				int pollLoop = ++m_PollLoop;
 				Action action = delegate
 				{
 					// The loop runs on a thread-pool thread until any failed request or an
-					// explicit Disconnect moves the state off Connected. It polls every 500 ms
-					// while playing and every second otherwise, so events are raised from that
-					// background thread.
-					while (VLCConnectionState == eVLCConnectionState.Connected)
+					// explicit Disconnect moves the state off Connected, or a later Connect starts
+					// another loop. It polls every 500 ms while playing and every second otherwise,
+					// so events are raised from that background thread.
+					while (VLCConnectionState == eVLCConnectionState.Connected && pollLoop == m_PollLoop)
 					{
 						if (IsPlaying)
 						{

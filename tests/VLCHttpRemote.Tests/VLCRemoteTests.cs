@@ -161,7 +161,7 @@ namespace VLCHttpRemote.Tests
 		}
 
 		[Fact]
-		public void Status_OtherThanAudioFirstStream_LeavesPlayingAsItWas()
+		public void Status_OtherThanAudioFirstStreamOrAnUnknownState_LeavesPlayingAsItWas()
 		{
 			string status = FakeVLC.Status(i_State: "playing");
 			m_VLC.m_Answer = i_Query => status;
@@ -169,8 +169,12 @@ namespace VLCHttpRemote.Tests
 
 			status = FakeVLC.Status(i_State: "paused", i_StreamType: "Video");
 			m_Remote.NextTrack();
-
 			Assert.True(m_Remote.IsPlaying);
+
+			status = FakeVLC.Status(i_State: "stopped");
+			m_Remote.NextTrack();
+			Assert.True(m_Remote.IsPlaying);
+			Assert.Equal(eVLCConnectionState.Connected, m_Remote.VLCConnectionState);
 		}
 
 		[Fact]
