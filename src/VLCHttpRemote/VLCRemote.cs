@@ -362,29 +362,29 @@ namespace VLCHttpRemote
 
 		private void parseResponseFromVLC(string webResponse)
 		{
-			JObject jObject = (JObject)JsonConvert.DeserializeObject(webResponse);
-			int num = 0;
-			if (jObject.ContainsKey("length"))
+			JObject status = (JObject)JsonConvert.DeserializeObject(webResponse);
+			int length = 0;
+			if (status.ContainsKey("length"))
 			{
 				// Length stays 0 when the key is missing or not an integer.
-				int.TryParse(jObject["length"].ToString(), out num);
+				int.TryParse(status["length"].ToString(), out length);
 			}
-			string text = string.Empty;
-			if (jObject.ContainsKey("information"))
+			string streamType = string.Empty;
+			if (status.ContainsKey("information"))
 			{
-				JObject jObject2 = jObject["information"] as JObject;
-				if (jObject2 != null && jObject2.ContainsKey("category"))
+				JObject information = status["information"] as JObject;
+				if (information != null && information.ContainsKey("category"))
 				{
-					JObject jObject3 = jObject2["category"] as JObject;
-					if (jObject3 != null && jObject3.ContainsKey("Stream 0"))
+					JObject category = information["category"] as JObject;
+					if (category != null && category.ContainsKey("Stream 0"))
 					{
-						JObject jObject4 = jObject3["Stream 0"] as JObject;
-						if (jObject4 != null && jObject4.ContainsKey("Type"))
+						JObject stream = category["Stream 0"] as JObject;
+						if (stream != null && stream.ContainsKey("Type"))
 						{
-							text = jObject4["Type"].ToString();
+							streamType = stream["Type"].ToString();
 						}
 					}
-					if (jObject3 != null && jObject3.ContainsKey("meta"))
+					if (category != null && category.ContainsKey("meta"))
 					{
 						Track playingTrack = new Track
 						{
@@ -397,38 +397,38 @@ namespace VLCHttpRemote
 						string artworkUri = string.Empty;
 						// A "meta" entry that is not an object is read as empty, which yields
 						// empty strings for every field.
-						JObject jObject5 = jObject3["meta"] as JObject ?? new JObject();
-						if (jObject5.ContainsKey("title"))
+						JObject meta = category["meta"] as JObject ?? new JObject();
+						if (meta.ContainsKey("title"))
 						{
-							title = jObject5["title"].ToString();
+							title = meta["title"].ToString();
 						}
-						if (jObject5.ContainsKey("artist"))
+						if (meta.ContainsKey("artist"))
 						{
-							artist = jObject5["artist"].ToString();
+							artist = meta["artist"].ToString();
 						}
-						if (jObject5.ContainsKey("album"))
+						if (meta.ContainsKey("album"))
 						{
-							album = jObject5["album"].ToString();
+							album = meta["album"].ToString();
 						}
-						if (jObject5.ContainsKey("filename"))
+						if (meta.ContainsKey("filename"))
 						{
-							filename = jObject5["filename"].ToString();
+							filename = meta["filename"].ToString();
 						}
-						if (jObject5.ContainsKey("artwork_url"))
+						if (meta.ContainsKey("artwork_url"))
 						{
-							artworkUri = jObject5["artwork_url"].ToString();
+							artworkUri = meta["artwork_url"].ToString();
 						}
 						// The track is replaced only when title, artist, album or length differ. A
 						// change of filename or artwork alone raises no PlayingTrackChanged and
 						// leaves the stored values as they were.
-						if (!PlayingTrack.Title.Equals(title) || !PlayingTrack.Artist.Equals(artist) || !PlayingTrack.Album.Equals(album) || PlayingTrack.Length != num)
+						if (!PlayingTrack.Title.Equals(title) || !PlayingTrack.Artist.Equals(artist) || !PlayingTrack.Album.Equals(album) || PlayingTrack.Length != length)
 						{
 							playingTrack = new Track
 							{
 								Album = album,
 								Title = title,
 								Artist = artist,
-								Length = num,
+								Length = length,
 								Filename = filename,
 								ArtworkUri = artworkUri
 							};
@@ -437,29 +437,29 @@ namespace VLCHttpRemote
 					}
 				}
 			}
-			if (jObject.ContainsKey("volume"))
+			if (status.ContainsKey("volume"))
 			{
-				int num2 = -1;
+				int volume = -1;
 				// Volume is left unchanged when the value is not an integer.
-				if (int.TryParse(jObject["volume"].ToString(), out num2))
+				if (int.TryParse(status["volume"].ToString(), out volume))
 				{
-					Volume = num2;
+					Volume = volume;
 				}
 			}
 			// Play state and position are updated only when the first stream is reported as
 			// "Audio". For any other type, or when the stream entry is absent, IsPlaying keeps its
 			// previous value.
-			if (!string.IsNullOrEmpty(text) && text.Equals("Audio"))
+			if (!string.IsNullOrEmpty(streamType) && streamType.Equals("Audio"))
 			{
-				eVLCState eVLCState = eVLCState.Unknown;
-				if (jObject.ContainsKey("state"))
+				eVLCState state = eVLCState.Unknown;
+				if (status.ContainsKey("state"))
 				{
-					string value = jObject["state"].ToString();
+					string value = status["state"].ToString();
 					// Enum.TryParse is case-sensitive; a name other than Unknown, playing or paused,
 					// such as stopped, leaves the state Unknown, so IsPlaying keeps its value.
-					Enum.TryParse(value, out eVLCState);
+					Enum.TryParse(value, out state);
 				}
-				switch (eVLCState)
+				switch (state)
 				{
 				default:
 					IsPlaying = false;
@@ -469,9 +469,9 @@ namespace VLCHttpRemote
 					// Only reached for state "playing": position is a 0..1 fraction of the track,
 					// scaled by length to seconds; 0.25 of a 240-second track gives 60. If length
 					// was absent or unparsable it stays 0, so Position becomes 0.
-					if (double.TryParse(jObject["position"].ToString(), out double result))
+					if (double.TryParse(status["position"].ToString(), out double position))
 					{
-						Position = (int)(result * (double)num);
+						Position = (int)(position * (double)length);
 					}
 					break;
 				case eVLCState.Unknown:
