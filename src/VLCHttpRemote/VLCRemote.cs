@@ -332,7 +332,6 @@ namespace VLCHttpRemote
 
 		private void pollVLCStatus()
 		{
-			string text = string.Empty;
 			string requestUriString = "http://" + m_VLCHost + ":" + m_Port + "/requests/status.json";
 			HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUriString);
 			httpWebRequest.Headers.Add("Authorization", "Basic " + m_Credentials);
@@ -348,8 +347,7 @@ namespace VLCHttpRemote
 				}
 				using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
 				{
-					text = streamReader.ReadToEnd();
-					parseResponseFromVLC(text);
+					parseResponseFromVLC(streamReader.ReadToEnd());
 				}
 			}
 			catch (Exception)
@@ -386,10 +384,6 @@ namespace VLCHttpRemote
 					}
 					if (category != null && category.ContainsKey("meta"))
 					{
-						Track playingTrack = new Track
-						{
-							Title = string.Empty
-						};
 						string title = string.Empty;
 						string artist = string.Empty;
 						string album = string.Empty;
@@ -423,7 +417,7 @@ namespace VLCHttpRemote
 						// leaves the stored values as they were.
 						if (!PlayingTrack.Title.Equals(title) || !PlayingTrack.Artist.Equals(artist) || !PlayingTrack.Album.Equals(album) || PlayingTrack.Length != length)
 						{
-							playingTrack = new Track
+							PlayingTrack = new Track
 							{
 								Album = album,
 								Title = title,
@@ -432,7 +426,6 @@ namespace VLCHttpRemote
 								Filename = filename,
 								ArtworkUri = artworkUri
 							};
-							PlayingTrack = playingTrack;
 						}
 					}
 				}
@@ -471,7 +464,7 @@ namespace VLCHttpRemote
 					// was absent or unparsable it stays 0, so Position becomes 0.
 					if (double.TryParse(status["position"].ToString(), out double position))
 					{
-						Position = (int)(position * (double)length);
+						Position = (int)(position * length);
 					}
 					break;
 				case eVLCState.Unknown:
@@ -528,7 +521,6 @@ namespace VLCHttpRemote
 			// Disconnected when the exception is thrown.
 			if (VLCConnectionState == eVLCConnectionState.Connected)
 			{
-				int num = 1000;
 				int pollLoop = ++m_PollLoop;
 				Action action = delegate
 				{
@@ -544,7 +536,7 @@ namespace VLCHttpRemote
 						}
 						else
 						{
-							System.Threading.Thread.Sleep(num);
+							System.Threading.Thread.Sleep(1000);
 						}
 						pollVLCStatus();
 					}
